@@ -204,11 +204,14 @@ namespace Emgu.CV
             }
         }
 
-        /// <summary>Copies count native (x, y) int pairs into points.</summary>
+        /// <summary>Copies count native (x, y) int pairs into points; none arrive as a null pointer.</summary>
         internal static Point[] Points(IntPtr xy, int count)
         {
             var v = new int[2 * count];
-            Marshal.Copy(xy, v, 0, v.Length);
+            if (count > 0)
+            {
+                Marshal.Copy(xy, v, 0, v.Length);
+            }
             var p = new Point[count];
             for (int i = 0; i < count; i++)
             {

@@ -134,7 +134,7 @@ namespace TelneDex
                         cli.Headers.Add("APIKey", SharedResources.ConfigSettings.APIKey);
                     }
 
-                    cli.DownloadString(string.Format("{0}{1}", m_listeningUri, "/health"));
+                    cli.DownloadString(string.Format("{0}{1}", m_listeningUri, "health"));
                     this.IsAlive = true;
                 }
             }

@@ -25,19 +25,16 @@ namespace Nancy
     /// <summary>The request headers; names ignore case and a missing header has no values.</summary>
     public class RequestHeaders
     {
-        private readonly Dictionary<string, string[]> m_values = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase);
+        private readonly System.Collections.Specialized.NameValueCollection m_headers;
 
         internal RequestHeaders(System.Collections.Specialized.NameValueCollection headers)
         {
-            foreach (string name in headers.AllKeys)
-            {
-                m_values[name] = headers.GetValues(name) ?? new string[0];
-            }
+            m_headers = headers;
         }
 
         public IEnumerable<string> this[string name]
         {
-            get { return m_values.TryGetValue(name, out var values) ? values : Enumerable.Empty<string>(); }
+            get { return m_headers.GetValues(name) ?? Enumerable.Empty<string>(); }
         }
     }
 

@@ -1,13 +1,18 @@
 using System;
 using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
+using Emgu.CV;
+using Emgu.CV.Structure;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -18,7 +23,8 @@ namespace TelneDex.Tests
 {
     /// <summary>
     /// Starts the program as Program.Main does, on a settings.json of its own beside the tests
-    /// (a free port, a health check every 500 ms), and stops it by closing the window.
+    /// (a free port, a health check every 500 ms) and a feed folder of its own for the scanner's
+    /// stand-in, and stops it by closing the window.
     /// </summary>
     public class WindowFixture : IDisposable
     {
@@ -32,6 +38,10 @@ namespace TelneDex.Tests
 
         public readonly string BaseUrl;
 
+        public readonly string FeedDir = Path.Combine(Path.GetTempPath(), "telnedex-feed-" + Guid.NewGuid().ToString("N"));
+
+        private int m_pages;
+
         public static readonly string ShippedSettings = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "shipped-settings.json"));
 
         public WindowFixture()
@@ -39,6 +49,7 @@ namespace TelneDex.Tests
             var port = FreePort();
             BaseUrl = "http://127.0.0.1:" + port;
             File.WriteAllText(SettingsPath, Settings(port, 500));
+            Environment.SetEnvironmentVariable("CYBERSC_FEED_DIR", FeedDir);
 
             var main = typeof(MainWindow).Assembly.GetType("TelneDex.Program").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
             m_uiThread = new Thread(() => main.Invoke(null, null));
@@ -85,10 +96,81 @@ namespace TelneDex.Tests
             throw new TimeoutException("the program did not answer GET /health at " + baseUrl);
         }
 
+        public static void WaitFor(Func<bool> condition)
+        {
+            for (var i = 0; i < 300 && !condition(); i++)
+            {
+                Thread.Sleep(100);
+            }
+
+            Assert.True(condition(), "timed out");
+        }
+
+        /// <summary>Moves a page into the feed folder as binary PPM, as a person feeding the scanner would.</summary>
+        public void Feed(Bitmap page)
+        {
+            var temp = Path.Combine(FeedDir, ".page");
+            var data = page.LockBits(new Rectangle(Point.Empty, page.Size), ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
+            using (var file = File.Create(temp))
+            {
+                var header = Encoding.ASCII.GetBytes("P6\n" + page.Width + " " + page.Height + "\n255\n");
+                file.Write(header, 0, header.Length);
+                var row = new byte[page.Width * 3];
+                for (var y = 0; y < page.Height; y++)
+                {
+                    Marshal.Copy(data.Scan0 + y * data.Stride, row, 0, row.Length);
+                    for (var x = 0; x < row.Length; x += 3)
+                    {
+                        (row[x], row[x + 2]) = (row[x + 2], row[x]);
+                    }
+
+                    file.Write(row, 0, row.Length);
+                }
+            }
+
+            page.UnlockBits(data);
+            File.Move(temp, Path.Combine(FeedDir, "page" + (++m_pages).ToString("D4") + ".ppm"));
+        }
+
+        /// <summary>A page of the given colour, drawn on.</summary>
+        public static Bitmap Page(int width, int height, Color paper, Action<Graphics> draw)
+        {
+            var page = new Bitmap(width, height, PixelFormat.Format24bppRgb);
+            using (var graphics = Graphics.FromImage(page))
+            {
+                graphics.Clear(paper);
+                draw(graphics);
+            }
+
+            return page;
+        }
+
+        public static Bitmap Barcode(string text)
+        {
+            var writer = new ZXing.BarcodeWriter { Format = ZXing.BarcodeFormat.CODE_128, Options = { Width = 500, Height = 50, Margin = 10 } };
+            return writer.Write(text);
+        }
+
+        public static Image<Bgr, byte> ToImage(Bitmap bitmap)
+        {
+            var image = new Image<Bgr, byte>(bitmap.Width, bitmap.Height);
+            for (var y = 0; y < bitmap.Height; y++)
+            {
+                for (var x = 0; x < bitmap.Width; x++)
+                {
+                    var colour = bitmap.GetPixel(x, y);
+                    image[y, x] = new Bgr(colour.B, colour.G, colour.R);
+                }
+            }
+
+            return image;
+        }
+
         /// <summary>Puts back the shipped settings and empties the scan queue before each test.</summary>
         public void Reset()
         {
             SharedResources.ConfigSettings = JsonConvert.DeserializeObject<Settings>(ShippedSettings);
+            SharedResources.CurrentScan = null;
             while (SharedResources.ScansBuf.Count > 0)
             {
                 SharedResources.ScansBuf.RemoveOldest();
@@ -126,6 +208,7 @@ namespace TelneDex.Tests
             var window = SharedResources.FormApp;
             window.Invoke(new Action(window.Close));
             m_uiThread.Join(10000);
+            Directory.Delete(FeedDir, true);
         }
     }
 

@@ -77,33 +77,27 @@ namespace TelneDex.Tests
 
         public static void WaitForHealth(string baseUrl)
         {
-            for (var i = 0; i < 300; i++)
+            WaitFor(() =>
             {
                 try
                 {
-                    if (s_client.GetAsync(baseUrl + "/health").Result.StatusCode == HttpStatusCode.OK)
-                    {
-                        return;
-                    }
+                    return s_client.GetAsync(baseUrl + "/health").Result.StatusCode == HttpStatusCode.OK;
                 }
                 catch (AggregateException)
                 {
+                    return false;
                 }
-
-                Thread.Sleep(100);
-            }
-
-            throw new TimeoutException("the program did not answer GET /health at " + baseUrl);
+            }, "the program did not answer GET /health at " + baseUrl);
         }
 
-        public static void WaitFor(Func<bool> condition)
+        public static void WaitFor(Func<bool> condition, string failure = "timed out")
         {
             for (var i = 0; i < 300 && !condition(); i++)
             {
                 Thread.Sleep(100);
             }
 
-            Assert.True(condition(), "timed out");
+            Assert.True(condition(), failure);
         }
 
         /// <summary>Moves a page into the feed folder as binary PPM, as a person feeding the scanner would.</summary>

@@ -89,46 +89,51 @@ namespace TelneDex
                         return Response.AsJson(responseJson, HttpStatusCode.InternalServerError);
                     }
 
-                    Scan oldestScan;
-                    if (SharedResources.ScansBuf.Count > 0)
+                    // One request at a time takes the oldest scan, saves its bitmap and removes it, and the
+                    // scanner waits to add a scan meanwhile, so each scan is handed out once.
+                    lock (SharedResources.ScansBuf.SyncRoot)
                     {
-                        oldestScan = SharedResources.ScansBuf.GetOldest();
-                    }
-                    else
-                    {
-                        oldestScan = SharedResources.CurrentScan;
-                    }
-
-                    using (MemoryStream ms = new MemoryStream())
-                    {
-                        if (imageType == "png")
+                        Scan oldestScan;
+                        if (SharedResources.ScansBuf.Count > 0)
                         {
-                            oldestScan.ScanImage.Save(ms, ImageFormat.Png);
+                            oldestScan = SharedResources.ScansBuf.GetOldest();
                         }
                         else
                         {
-                            oldestScan.ScanImage.Save(ms, ImageFormat.Jpeg);
+                            oldestScan = SharedResources.CurrentScan;
                         }
-                        imageContent = ms.ToArray();
-                    }
 
-                    var response = new Response
-                    {
-                        ContentType = imageType == "png" ? "image/png" : "image/jpeg",
-                        Contents = stream =>
+                        using (MemoryStream ms = new MemoryStream())
                         {
-                            stream.Write(imageContent, 0, imageContent.Length);
+                            if (imageType == "png")
+                            {
+                                oldestScan.ScanImage.Save(ms, ImageFormat.Png);
+                            }
+                            else
+                            {
+                                oldestScan.ScanImage.Save(ms, ImageFormat.Jpeg);
+                            }
+                            imageContent = ms.ToArray();
                         }
-                    };
 
-                    response.Headers.Add("ScanPrint-ImageTimeStamp", oldestScan.TimeStamp.ToString());
-                    response.Headers.Add("ScanPrint-ScannerID", oldestScan.ScannerId);
-                    response.Headers.Add("ScanPrint-ImagesLeftCount", SharedResources.ScansBuf.Count.ToString());
-                    response.Headers.Add("ScanPrint-BarcodeValue", oldestScan.Barcode ?? string.Empty);
+                        var response = new Response
+                        {
+                            ContentType = imageType == "png" ? "image/png" : "image/jpeg",
+                            Contents = stream =>
+                            {
+                                stream.Write(imageContent, 0, imageContent.Length);
+                            }
+                        };
 
-                    SharedResources.ScansBuf.RemoveOldest();
+                        SharedResources.ScansBuf.RemoveOldest();
 
-                    return response;
+                        response.Headers.Add("ScanPrint-ImageTimeStamp", oldestScan.TimeStamp.ToString());
+                        response.Headers.Add("ScanPrint-ScannerID", oldestScan.ScannerId);
+                        response.Headers.Add("ScanPrint-ImagesLeftCount", SharedResources.ScansBuf.Count.ToString());
+                        response.Headers.Add("ScanPrint-BarcodeValue", oldestScan.Barcode ?? string.Empty);
+
+                        return response;
+                    }
                 }
                 catch (Exception ex)
                 {

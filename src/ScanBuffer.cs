@@ -17,6 +17,11 @@ namespace TelneDex
             m_capacity = capacity;
         }
 
+        /// <summary>
+        /// The buffer's lock; a caller holds it to take the oldest scan and remove it as one step.
+        /// </summary>
+        public object SyncRoot => m_scans;
+
         public int Count
         {
             get { lock (m_scans) { return m_scans.Count; } }

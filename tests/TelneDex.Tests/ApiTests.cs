@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Reflection;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -85,7 +86,7 @@ namespace TelneDex.Tests
             Assert.Equal("image/png", png.Content.Headers.ContentType.MediaType);
             Assert.Equal("111", WindowFixture.Header(png, "ScanPrint-ImageTimeStamp"));
             Assert.Equal("A", WindowFixture.Header(png, "ScanPrint-ScannerID"));
-            Assert.Equal("2", WindowFixture.Header(png, "ScanPrint-ImagesLeftCount"));
+            Assert.Equal("1", WindowFixture.Header(png, "ScanPrint-ImagesLeftCount"));
             Assert.Equal("CODE1", WindowFixture.Header(png, "ScanPrint-BarcodeValue"));
             using (var image = Image.FromStream(png.Content.ReadAsStreamAsync().Result))
             {
@@ -96,6 +97,21 @@ namespace TelneDex.Tests
             Assert.Equal("image/jpeg", jpg.Content.Headers.ContentType.MediaType);
             Assert.Equal("B", WindowFixture.Header(jpg, "ScanPrint-ScannerID"));
             Assert.Equal("", WindowFixture.Header(jpg, "ScanPrint-BarcodeValue"));
+            Assert.Equal(0, SharedResources.ScansBuf.Count);
+        }
+
+        [Fact]
+        public void ScanImageHandsEachScanOutOnceToRequestsAtTheSameTime()
+        {
+            for (var i = 0; i < 6; i++)
+            {
+                SharedResources.ScansBuf.Add(new Scan { ScanImage = new Bitmap(600, 800), TimeStamp = i, ScannerId = "A" });
+            }
+
+            var fetches = Enumerable.Range(0, 6).Select(_ => Task.Run(() => m_app.Send("GET", "/scanImage/type=png"))).ToArray();
+            var stamps = fetches.Select(fetch => WindowFixture.Header(fetch.Result, "ScanPrint-ImageTimeStamp")).OrderBy(stamp => stamp);
+
+            Assert.Equal(new[] { "0", "1", "2", "3", "4", "5" }, stamps);
             Assert.Equal(0, SharedResources.ScansBuf.Count);
         }
 

@@ -314,6 +314,7 @@ namespace TelneDex
             {
                 gray.Dispose();
                 binary.Dispose();
+                invertedBinary.Dispose();
                 return (new Rectangle(0, 0, w, h), refPoints);
             }
 
@@ -329,8 +330,8 @@ namespace TelneDex
             Rectangle result = Rectangle.FromLTRB(left, top, right + 1, bottom + 1);
 
 
-            // The crop is widened to take in the reference-square box. The width and height here
-            // are computed from the inclusive right and bottom without the +1 used above.
+            // The crop is widened to take in the reference-square box. Its right and bottom, like
+            // right and bottom above, are inclusive, hence the +1 on the width and height.
             if (!refRect.IsEmpty)
             {
                 DebugWriteLine($"[SimpleCrop] ==> min rect from ref Points, top Left={refRect.X},{refRect.Y} ==> size={refRect.Width}x{refRect.Height}");
@@ -339,12 +340,13 @@ namespace TelneDex
                 result = new Rectangle(
                     newX,
                     newY,
-                    right > refRect.Width + refRect.X ? right - newX : refRect.Width + refRect.X - newX,
-                    bottom > refRect.Height + refRect.Y ? bottom - newY : refRect.Height + refRect.Y - newY);
+                    right > refRect.Width + refRect.X ? right - newX + 1 : refRect.Width + refRect.X - newX + 1,
+                    bottom > refRect.Height + refRect.Y ? bottom - newY + 1 : refRect.Height + refRect.Y - newY + 1);
             }
             DebugWriteLine($"[SimpleCrop] ==> Final cropping rect, top Left={result.X},{result.Y} ==> size={result.Width}x{result.Height}");
             gray.Dispose();
             binary.Dispose();
+            invertedBinary.Dispose();
             return (result, refPoints);
         }
 
@@ -361,7 +363,9 @@ namespace TelneDex
             if (!((binaryImage.Width * binaryImage.Height) - whiteCount < ((2 * (whiteCount)) / 3)))
             {
                 // Find contours on opposite side as there are fewer 
-                cloned = cloned.Not();
+                var inverted = cloned.Not();
+                cloned.Dispose();
+                cloned = inverted;
             }
 
             double minBrightness = 128;
@@ -407,8 +411,8 @@ namespace TelneDex
         {
 
             // Find contours
-            var contours = new VectorOfVectorOfPoint();
-            var hierarchy = new Mat();
+            using var contours = new VectorOfVectorOfPoint();
+            using var hierarchy = new Mat();
             CvInvoke.FindContours(
                 binaryImage,
                 contours,
@@ -442,7 +446,7 @@ namespace TelneDex
                     continue;
 
                 // Approximate polygon
-                VectorOfPoint approx = new VectorOfPoint();
+                using VectorOfPoint approx = new VectorOfPoint();
                 // An epsilon of 5% of the perimeter is coarse enough that a square with slightly
                 // rounded or noisy corners still reduces to 4 vertices.
                 double epsilon = CvInvoke.ArcLength(contour, true) * 0.05;
@@ -715,7 +719,7 @@ namespace TelneDex
             // Near-horizontal lines are collected, outliers removed around the median angle and the
             // remaining angles are averaged weighted by line length.
 
-            Image<Gray, byte> grayImage = cvImage.Convert<Gray, byte>();
+            using Image<Gray, byte> grayImage = cvImage.Convert<Gray, byte>();
             
 
             grayImage.AvgSdv(out Gray avg, out MCvScalar _);
@@ -725,7 +729,7 @@ namespace TelneDex
             double blackThreshold = Math.Max(100, (avg.Intensity * 1.33));
 
             // Edge detection
-            Image<Gray, byte> edges = grayImage.Canny(whiteThreshold, blackThreshold);
+            using Image<Gray, byte> edges = grayImage.Canny(whiteThreshold, blackThreshold);
 
             // Hough line detection
             double rho = 1;
@@ -1271,6 +1275,7 @@ private static double MeanBrightness(Bgr pixel)
             var filteredImageCV = FilterForBarcode(imageCV, croppedSection);
 
             Bitmap newBitmap = filteredImageCV.ToBitmap();
+            filteredImageCV.Dispose();
 
             // Search for barcode in image and return value, coordinate of barcode as a string
             string mystr = "";
@@ -1292,6 +1297,7 @@ private static double MeanBrightness(Bgr pixel)
                 croppedSection = GetCroppedSectionForBarcode(bitmap, true);
                 filteredImageCV = FilterForBarcode(imageCV, croppedSection);
                 newBitmap = filteredImageCV.ToBitmap();
+                filteredImageCV.Dispose();
                 DebugWriteLine(" ==> 2nd Attempt at trying to find Barcode - image Flipped vertically",true);
                 DebugWriteLine("Looking for Barcode at X =" + croppedSection.X.ToString() +
                 " ,Y=" + croppedSection.Y.ToString() +
@@ -1311,14 +1317,18 @@ private static double MeanBrightness(Bgr pixel)
                     // The destination has width and height swapped to hold the rotated image. The
                     // third and fourth tries reuse the bottom and top eighth logic on this view,
                     // which covers pages fed sideways.
-                    Emgu.CV.CvInvoke.Rotate(imageCV.Clone(), rotatedImageCv, Emgu.CV.CvEnum.RotateFlags.Rotate90Clockwise);
+                    var clonedImageCv = imageCV.Clone();
+                    Emgu.CV.CvInvoke.Rotate(clonedImageCv, rotatedImageCv, Emgu.CV.CvEnum.RotateFlags.Rotate90Clockwise);
+                    clonedImageCv.Dispose();
 
+                    bitmap.Dispose();
                     bitmap = rotatedImageCv.ToBitmap();
                     DebugWriteLine(" ====> Rotated Width = " + rotatedImageCv.Width.ToString() + " , Height = " + rotatedImageCv.Height.ToString(),true);
                     // so with rotation 
                     croppedSection = GetCroppedSectionForBarcode(bitmap);
                     filteredImageCV = FilterForBarcode(rotatedImageCv, croppedSection);
                     newBitmap = filteredImageCV.ToBitmap();
+                    filteredImageCV.Dispose();
 
                     DebugWriteLine(" ==> 3rd Attempt at trying to find Barcode - image Rotated 90 deg clockwise",true);
                     DebugWriteLine("Looking for Barcode at X =" + croppedSection.X.ToString() +
@@ -1333,6 +1343,7 @@ private static double MeanBrightness(Bgr pixel)
                         croppedSection = GetCroppedSectionForBarcode(bitmap, true);
                         filteredImageCV = FilterForBarcode(rotatedImageCv, croppedSection);
                         newBitmap = filteredImageCV.ToBitmap();
+                        filteredImageCV.Dispose();
 
                         DebugWriteLine(" ==> 4th Attempt at trying to find Barcode - image Rotated 90 deg anticlockwise ",true);
                         DebugWriteLine("Looking for Barcode at X =" + croppedSection.X.ToString() +
@@ -1341,9 +1352,12 @@ private static double MeanBrightness(Bgr pixel)
                         " ,Ht=" + croppedSection.Height.ToString(),true);
                         mystr = FindBarcode(newBitmap);
                     }
+
+                    rotatedImageCv.Dispose();
                 }
             }
 
+            bitmap.Dispose();
             DebugWriteLine("",false);
 
             return mystr;
@@ -1448,7 +1462,7 @@ private static double MeanBrightness(Bgr pixel)
             else
             {
                 // First get ROI, then convert, filter
-                var grayImage = imageCV.GetSubRect(croppedSection).Convert<Gray, byte>().SmoothGaussian(3);
+                using var grayImage = imageCV.GetSubRect(croppedSection).Convert<Gray, byte>().SmoothGaussian(3);
                 var binaryImage = new Image<Gray, byte>(grayImage.Size);
                 // With the Otsu flag the 128 is ignored and the threshold comes from the histogram
                 // of the smoothed region.

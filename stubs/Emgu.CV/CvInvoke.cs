@@ -33,7 +33,7 @@ namespace Emgu.CV
     }
 
     /// <summary>A small byte matrix held in managed memory (kernels, contour hierarchy).</summary>
-    public class Mat : IInputOutputArray, INativeArray
+    public class Mat : IInputOutputArray, INativeArray, IDisposable
     {
         private readonly byte[] m_data;
         private readonly int m_rows;
@@ -56,6 +56,11 @@ namespace Emgu.CV
         int INativeArray.Rows => m_rows;
         int INativeArray.Cols => m_cols;
         int INativeArray.Type => 0; // CV_8UC1
+
+        /// <summary>Releases the matrix (the storage is managed, so nothing is held).</summary>
+        public void Dispose()
+        {
+        }
     }
 
     /// <summary>OpenCV functions.</summary>

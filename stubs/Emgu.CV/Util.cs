@@ -6,7 +6,7 @@ using System.Drawing;
 namespace Emgu.CV.Util
 {
     /// <summary>A list of points (std::vector&lt;cv::Point&gt;).</summary>
-    public class VectorOfPoint : IInputOutputArray, INativeArray
+    public class VectorOfPoint : IInputOutputArray, INativeArray, IDisposable
     {
         private Point[] m_points = new Point[0];
 
@@ -25,10 +25,15 @@ namespace Emgu.CV.Util
         {
             m_points = points;
         }
+
+        /// <summary>Releases the list (the storage is managed, so nothing is held).</summary>
+        public void Dispose()
+        {
+        }
     }
 
     /// <summary>A list of point lists, as contours come back.</summary>
-    public class VectorOfVectorOfPoint : IOutputArray
+    public class VectorOfVectorOfPoint : IOutputArray, IDisposable
     {
         private readonly List<VectorOfPoint> m_items = new List<VectorOfPoint>();
 
@@ -48,6 +53,11 @@ namespace Emgu.CV.Util
             var v = new VectorOfPoint();
             v.Set(points);
             m_items.Add(v);
+        }
+
+        /// <summary>Releases the lists (the storage is managed, so nothing is held).</summary>
+        public void Dispose()
+        {
         }
     }
 }

@@ -25,12 +25,14 @@ namespace TelneDex.Tests
             Assert.InRange(ImageProcess.GetSkewAngle(WindowFixture.ToImage(page)), -2.5, -1.5);
         }
 
-        [Fact]
-        public void CropIsWidenedToThreeAlignedReferenceSquares()
+        [Theory]
+        [InlineData(300, 400, 372, 472)]
+        [InlineData(395, 495, 391, 491)]
+        public void CropIsWidenedToThreeAlignedReferenceSquares(int paperRight, int paperBottom, int right, int bottom)
         {
             var page = WindowFixture.Page(400, 500, Color.Black, g =>
             {
-                g.FillRectangle(Brushes.White, 100, 100, 200, 300);
+                g.FillRectangle(Brushes.White, 100, 100, paperRight - 100, paperBottom - 100);
                 foreach (var corner in new[] { new Point(20, 20), new Point(364, 20), new Point(20, 464) })
                 {
                     g.FillRectangle(Brushes.White, corner.X, corner.Y, 14, 14);
@@ -41,7 +43,7 @@ namespace TelneDex.Tests
             var (rect, points) = ImageProcess.GetSimpleCropSizeAfterDeskew(WindowFixture.ToImage(page));
 
             Assert.Equal(3, points.Count);
-            Assert.Equal(Rectangle.FromLTRB(27, 27, 371, 471), rect);
+            Assert.Equal(Rectangle.FromLTRB(27, 27, right, bottom), rect);
         }
 
         [Fact]

@@ -37,7 +37,7 @@ namespace TelneDex
 
         internal static void DebugWriteLine(string msg, bool showExtraDebugInfo = false)
         {
-            string prefix = "[ImageProcess1 Debug]: ";
+            string prefix = "[ImageProcess Debug]: ";
             if (showExtraDebugInfo)
             {
                 if (ExtraDebugInfoEnabled)
@@ -162,9 +162,6 @@ namespace TelneDex
             // Otsu picks the threshold from the histogram, so the 0 passed in is ignored; bright
             // paper ends up 255 and dark ink 0. The returned value is the chosen threshold.
             double otsuThreshold = CvInvoke.Threshold(gray, binary, 0, 255, ThresholdType.Otsu | ThresholdType.Binary);
-            // Despite its name this is an unchanged copy of the binary mask, so "content" blocks
-            // counted below are bright (paper) blocks, not ink.
-            var invertedBinary = binary.Clone();
             DebugWriteLine($"[SimpleCrop] Using Otsu Binary content mask (otsuThreshold={otsuThreshold:F0}), paper=255");
 
             // Use a consistent content threshold for block analysis
@@ -201,7 +198,8 @@ namespace TelneDex
             int maxX = -1, maxY = -1;
 
             // Access binary pixel data directly for efficiency
-            var grayData = invertedBinary.Data; // byte[,,] - [y,x,0]
+            // "Content" blocks counted below are bright (paper) blocks, not ink.
+            var binaryData = binary.Data; // byte[,,] - [y,x,0]
 
             // Content detection helper: block with majority of pixels above the content threshold
             bool IsContentBlock(int x, int y)
@@ -214,7 +212,7 @@ namespace TelneDex
                     for (int bx = x; bx < x + blockSize; bx++)
                     {
                         // Check if pixel is above the content threshold
-                        if (grayData[by, bx, 0] > contentThreshold)
+                        if (binaryData[by, bx, 0] > contentThreshold)
                         {
                             contentPixels++;
                             // Returns as soon as the majority is reached, so mostly-bright blocks
@@ -254,7 +252,7 @@ namespace TelneDex
             if (testY >= 0 && testY < h && testX >= 0 && testX < w)
             {
                
-                byte testIntensity = grayData[testY, testX, 0];
+                byte testIntensity = binaryData[testY, testX, 0];
                 bool hasNonWhiteAtBarcode = testIntensity > contentThreshold;
                 DebugWriteLine($"[SimpleCrop] looking for non black block at form bottom -({testX},{testY}) = {testIntensity}, threshold={contentThreshold}, detected={hasNonWhiteAtBarcode}", true);
 
@@ -264,7 +262,7 @@ namespace TelneDex
                 if (testoutsideX >= 0 && testoutsideX < w)
                 {
 
-                     testIntensity = grayData[h/2, testoutsideX, 0];
+                     testIntensity = binaryData[h/2, testoutsideX, 0];
                      hasNonWhiteAtBarcode = testIntensity > contentThreshold;
                     DebugWriteLine($"[SimpleCrop] looking for non black block outside form - ({testoutsideX},{testY}) = {testIntensity}, threshold={contentThreshold}, detected={hasNonWhiteAtBarcode}", true);
 
@@ -314,7 +312,6 @@ namespace TelneDex
             {
                 gray.Dispose();
                 binary.Dispose();
-                invertedBinary.Dispose();
                 return (new Rectangle(0, 0, w, h), refPoints);
             }
 
@@ -346,7 +343,6 @@ namespace TelneDex
             DebugWriteLine($"[SimpleCrop] ==> Final cropping rect, top Left={result.X},{result.Y} ==> size={result.Width}x{result.Height}");
             gray.Dispose();
             binary.Dispose();
-            invertedBinary.Dispose();
             return (result, refPoints);
         }
 
@@ -429,7 +425,7 @@ namespace TelneDex
             // Squares whose top edge lies strictly between one fifth and four fifths of the height
             // are ignored.
             int topVerticalExclusionZone = imageHeight / 5;
-            int bottomVertialExclusionZone = 4 * imageHeight / 5;
+            int bottomVerticalExclusionZone = 4 * imageHeight / 5;
             // Collect candidate squares
             List<Point> squarePoints = new List<Point>();
             Size square_size = new Size();
@@ -464,7 +460,7 @@ namespace TelneDex
                     continue;
 
                 // Only accept squares in the top or bottom fifth of the image
-                if (boundingRect.Y > topVerticalExclusionZone && boundingRect.Y < bottomVertialExclusionZone)
+                if (boundingRect.Y > topVerticalExclusionZone && boundingRect.Y < bottomVerticalExclusionZone)
                 {
                     continue; // Skip squares outside our exclusion zone
                 }
@@ -498,10 +494,10 @@ namespace TelneDex
                     continue;
                 }
                 // Also check brightness variance so text shapes are rejected
-                originalGray.GetSubRect(boundingRect).AvgSdv(out _, out MCvScalar stdDevMat);
-                if (stdDevMat.V0 > 140.0)
+                originalGray.GetSubRect(boundingRect).AvgSdv(out _, out MCvScalar stdDev);
+                if (stdDev.V0 > 140.0)
                 {
-                    DebugWriteLine($"[FindSquareRefPoint]: Rejected contour {i}: high variance {stdDevMat.V0:F1}", true);
+                    DebugWriteLine($"[FindSquareRefPoint]: Rejected contour {i}: high variance {stdDev.V0:F1}", true);
                     continue;
                 }
                 // Add center point
@@ -579,15 +575,15 @@ namespace TelneDex
 
 
             float dpiScale = dpi / 200f;
-            int actualHorizontalEdgeTolerance = (int)(horizontalBorderPixels*dpiScale);
-            int actualVerticalEdgeTolerance = (int)(verticalBorderPixels * dpiScale);
+            int actualHorizontalBorder = (int)(horizontalBorderPixels*dpiScale);
+            int actualVerticalBorder = (int)(verticalBorderPixels * dpiScale);
             // Draw a rectangle showing exactly what the crop rect is
 
             var innerCropRect = new Rectangle(
-                cropRect.X+ actualHorizontalEdgeTolerance,
-                cropRect.Y+ actualVerticalEdgeTolerance,
-                Math.Max(1, cropRect.Width - 2 * actualHorizontalEdgeTolerance),
-                Math.Max(1, cropRect.Height - 2 * actualVerticalEdgeTolerance));
+                cropRect.X+ actualHorizontalBorder,
+                cropRect.Y+ actualVerticalBorder,
+                Math.Max(1, cropRect.Width - 2 * actualHorizontalBorder),
+                Math.Max(1, cropRect.Height - 2 * actualVerticalBorder));
 
             // Ensure the inner target rectangle is within image bounds before drawing.
             innerCropRect.Intersect(new Rectangle(0, 0, image.Width, image.Height));
@@ -623,7 +619,7 @@ namespace TelneDex
                 $"Crop: {cropRect.Width}x{cropRect.Height}",
                 $"Position: ({cropRect.X}, {cropRect.Y})",
                 $"DPI: {dpi} (scale: {dpiScale:F2})",
-                $"Borders: H={actualHorizontalEdgeTolerance}px V={actualVerticalEdgeTolerance}px"
+                $"Borders: H={actualHorizontalBorder}px V={actualVerticalBorder}px"
             };
 
             int yOffset = 30;
@@ -725,11 +721,11 @@ namespace TelneDex
             grayImage.AvgSdv(out Gray avg, out MCvScalar _);
 
             // Compute thresholds based on the average intensity of the image
-            double whiteThreshold = Math.Max(50, (avg.Intensity * 0.66));
-            double blackThreshold = Math.Max(100, (avg.Intensity * 1.33));
+            double lowThreshold = Math.Max(50, (avg.Intensity * 0.66));
+            double highThreshold = Math.Max(100, (avg.Intensity * 1.33));
 
             // Edge detection
-            using Image<Gray, byte> edges = grayImage.Canny(whiteThreshold, blackThreshold);
+            using Image<Gray, byte> edges = grayImage.Canny(lowThreshold, highThreshold);
 
             // Hough line detection
             double rho = 1;
@@ -1120,9 +1116,8 @@ private static double MeanBrightness(Bgr pixel)
             // When sampled is 0 this divides by zero and yields NaN. The early return below then
             // discards it.
             double mean = (double)sum / sampled;
-            // This is the midrange, not a true median, and it is only logged. The integer division
-            // truncates before the conversion to double.
-            double medianThickness =  (min + max)/2;
+            // This is only logged. The integer division truncates before the conversion to double.
+            double midrangeThickness =  (min + max)/2;
             // Compute panel stdDev - this of the variance
             double sq = 0.0;
             for (int i = 0; i < sampled; i++)
@@ -1152,7 +1147,7 @@ private static double MeanBrightness(Bgr pixel)
 
             // Now lets look to see if we have narrow strip border on the left or right because page has moved
             bool isNarrowPanel = ((mean >= 0.5) && (mean <= (0.05 * (double)(extent)))); // Less than 5% of the edge length
-            DebugWriteLine($"[MeasureBlackEdge]: Mean Thickness = {mean}, StdDev = {stdDev}, Median = {medianThickness}, isNarrowStrip = {isNarrowPanel}, Max thickness ={max}, Minimun thickness = {min}, step = {step} ",true);
+            DebugWriteLine($"[MeasureBlackEdge]: Mean Thickness = {mean}, StdDev = {stdDev}, Midrange = {midrangeThickness}, isNarrowStrip = {isNarrowPanel}, Max thickness ={max}, Minimun thickness = {min}, step = {step} ",true);
 
             if (sampled == 0)
                 return (0,false);
@@ -1278,7 +1273,7 @@ private static double MeanBrightness(Bgr pixel)
             filteredImageCV.Dispose();
 
             // Search for barcode in image and return value, coordinate of barcode as a string
-            string mystr = "";
+            string barcodeValue = "";
 
             // first attempt to find barcode in bottom eighth of scanned image (which is the normal case)
             DebugWriteLine("\n ==> 1st Attempt at trying to find Barcode",true);
@@ -1287,9 +1282,9 @@ private static double MeanBrightness(Bgr pixel)
             " ,Wid = " + croppedSection.Width.ToString() +
             " ,Ht=" + croppedSection.Height.ToString(),true);
             
-            mystr = FindBarcode(newBitmap);
+            barcodeValue = FindBarcode(newBitmap);
 
-            if (mystr.Length == 0)
+            if (barcodeValue.Length == 0)
             {
 
                 // second attempt to find barcode in top eighth of scanned image, in case the page was
@@ -1304,8 +1299,8 @@ private static double MeanBrightness(Bgr pixel)
                 " ,Wid = " + croppedSection.Width.ToString() +
                 " ,Ht=" + croppedSection.Height.ToString(),true);
 
-                mystr = FindBarcode(newBitmap);
-                if (mystr.Length > 0)
+                barcodeValue = FindBarcode(newBitmap);
+                if (barcodeValue.Length > 0)
                 {
                     // Found barcode after flipping image vertically, how do we know if front or back side scanned
                     DebugWriteLine("Scan Flipped vertically",true);
@@ -1335,8 +1330,8 @@ private static double MeanBrightness(Bgr pixel)
                     " ,Y=" + croppedSection.Y.ToString() +
                     " ,Wid = " + croppedSection.Width.ToString() +
                     " ,Ht=" + croppedSection.Height.ToString(),true);
-                    mystr = FindBarcode(newBitmap);
-                    if (mystr.Length == 0)
+                    barcodeValue = FindBarcode(newBitmap);
+                    if (barcodeValue.Length == 0)
                     {
                         // last attempt to find barcode in top eighth of the rotated scan
                         // so with rotation 
@@ -1350,7 +1345,7 @@ private static double MeanBrightness(Bgr pixel)
                         " ,Y=" + croppedSection.Y.ToString() +
                         " ,Wid = " + croppedSection.Width.ToString() +
                         " ,Ht=" + croppedSection.Height.ToString(),true);
-                        mystr = FindBarcode(newBitmap);
+                        barcodeValue = FindBarcode(newBitmap);
                     }
 
                     rotatedImageCv.Dispose();
@@ -1360,7 +1355,7 @@ private static double MeanBrightness(Bgr pixel)
             bitmap.Dispose();
             DebugWriteLine("",false);
 
-            return mystr;
+            return barcodeValue;
         }
 
         private static string FindBarcode(Bitmap bitmap)

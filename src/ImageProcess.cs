@@ -16,8 +16,8 @@ namespace TelneDex
     internal static class ImageProcess
     {
         // Cache for rectangular closing kernels — GetStructuringElement allocates a new Mat each call.
-        private static readonly System.Collections.Generic.Dictionary<int, Emgu.CV.Mat> m_closingKernelCache
-            = new System.Collections.Generic.Dictionary<int, Emgu.CV.Mat>();
+        private static readonly Dictionary<int, Mat> m_closingKernelCache
+            = new Dictionary<int, Mat>();
 
         private enum EdgeSide
         {
@@ -418,7 +418,7 @@ namespace TelneDex
 
             int imageWidth = binaryImage.Width;
             int imageHeight = binaryImage.Height;
-            int smallerSize = System.Math.Min(imageWidth, imageHeight);
+            int smallerSize = Math.Min(imageWidth, imageHeight);
             // From here on, minSize and maxSize are pixel lengths rather than fractions.
             minSize = minSize * smallerSize;
             maxSize = maxSize * smallerSize;
@@ -518,7 +518,7 @@ namespace TelneDex
             // counted as aligning with each other. A lone candidate is always dropped.
             var alignedSquares = squarePoints.Where(p1 =>
                 squarePoints.Any(p2 => !p2.Equals(p1) && Math.Abs(p1.X - p2.X) <= tolerance) ||
-                squarePoints.Any(p2 => !p2.Equals(p1) && Math.Abs(p1.Y - p2.Y) <= tolerance)).ToList(); ;
+                squarePoints.Any(p2 => !p2.Equals(p1) && Math.Abs(p1.Y - p2.Y) <= tolerance)).ToList();
             DebugWriteLine($"[FindSquareRefPoints]: Found {squarePoints.Count} candidate squares, {alignedSquares.Count} passed alignment filter. Size: W={square_size.Width}, H={square_size.Height}", false);
 
             return alignedSquares;
@@ -694,7 +694,7 @@ namespace TelneDex
         internal static Image<Bgr, byte> RemoveWhiteSpecks(Image<Bgr, byte> cvImage, Size blockSize)
         { 
             //  Simple open operation 
-            var structuringElement = CvInvoke.GetStructuringElement(MorphShapes.Rectangle, new Size(blockSize.Width, blockSize.Height), new Point(-1, -1));
+            var structuringElement = CvInvoke.GetStructuringElement(MorphShapes.Rectangle, blockSize, new Point(-1, -1));
             // Opening erodes then dilates, which removes bright features smaller than the kernel.
             // The image is modified in place and the same instance is returned. Reflect padding
             // keeps the page edges from being treated as dark.
@@ -741,7 +741,7 @@ namespace TelneDex
             var weightedAngles = new List<WeightedAngle>();
 
             // Calculate image diagonal and center
-            double imageDiag = System.Math.Sqrt(cvImage.Width * cvImage.Width + cvImage.Height * cvImage.Height);
+            double imageDiag = Math.Sqrt(cvImage.Width * cvImage.Width + cvImage.Height * cvImage.Height);
             // Lines shorter than 5% of the diagonal (for example 105 pixels on a 1700x2200 page)
             // or longer than 80% are dropped. This is noise on one end and page-border artefacts
             // on the other.
@@ -1122,10 +1122,10 @@ private static double MeanBrightness(Bgr pixel)
             double sq = 0.0;
             for (int i = 0; i < sampled; i++)
             {
-                double d = (double)thicknesses[i];
-                sq += Math.Pow((d - mean), (double)2);
+                double d = thicknesses[i];
+                sq += Math.Pow((d - mean), 2);
             }
-            double stdDev = Math.Sqrt((double)sq / sampled);
+            double stdDev = Math.Sqrt(sq / sampled);
 
             double avgThickness;
             // When the samples agree closely (std dev under 8 pixels) the largest sample is used
@@ -1146,7 +1146,7 @@ private static double MeanBrightness(Bgr pixel)
                 avgThickness = Math.Min(avgThickness, borderMax);
 
             // Now lets look to see if we have narrow strip border on the left or right because page has moved
-            bool isNarrowPanel = ((mean >= 0.5) && (mean <= (0.05 * (double)(extent)))); // Less than 5% of the edge length
+            bool isNarrowPanel = ((mean >= 0.5) && (mean <= (0.05 * extent))); // Less than 5% of the edge length
             DebugWriteLine($"[MeasureBlackEdge]: Mean Thickness = {mean}, StdDev = {stdDev}, Midrange = {midrangeThickness}, isNarrowStrip = {isNarrowPanel}, Max thickness ={max}, Minimun thickness = {min}, step = {step} ",true);
 
             if (sampled == 0)
@@ -1260,7 +1260,7 @@ private static double MeanBrightness(Bgr pixel)
 
 
 
-        internal static string SearchForBarcode(ref Emgu.CV.Image<Bgr, byte> imageCV)
+        internal static string SearchForBarcode(ref Image<Bgr, byte> imageCV)
         {
             // To speed things up, filter out most of the image so that we
             // only send the top and bottom of the image to the barcode processor
@@ -1308,12 +1308,12 @@ private static double MeanBrightness(Bgr pixel)
                 else
                 {
                     // third attempt to find barcode in bottom eighth of scan rotated 90 degrees Clockwise
-                    Emgu.CV.Image<Bgr, byte> rotatedImageCv = new Emgu.CV.Image<Bgr, byte>(imageCV.Height, imageCV.Width);
+                    Image<Bgr, byte> rotatedImageCv = new Image<Bgr, byte>(imageCV.Height, imageCV.Width);
                     // The destination has width and height swapped to hold the rotated image. The
                     // third and fourth tries reuse the bottom and top eighth logic on this view,
                     // which covers pages fed sideways.
                     var clonedImageCv = imageCV.Clone();
-                    Emgu.CV.CvInvoke.Rotate(clonedImageCv, rotatedImageCv, Emgu.CV.CvEnum.RotateFlags.Rotate90Clockwise);
+                    CvInvoke.Rotate(clonedImageCv, rotatedImageCv, RotateFlags.Rotate90Clockwise);
                     clonedImageCv.Dispose();
 
                     bitmap.Dispose();
@@ -1416,16 +1416,12 @@ private static double MeanBrightness(Bgr pixel)
             return pixel.Blue <= threshold && pixel.Green <= threshold && pixel.Red <= threshold;
         }
 
-        // Add gamma adjustment method:
         private static Image<Bgr, byte> AdjustGamma(Image<Bgr, byte> input, double gamma)
         {
-            var result = new Image<Bgr, byte>(input.Width, input.Height);
             var floatImage = input.Convert<Bgr, float>();
             floatImage._Mul(1.0f / 255.0f);
             CvInvoke.Pow(floatImage, gamma, floatImage);
             floatImage._Mul(255.0f);
-            // The result allocated at the start is not what is returned; the converted float image
-            // is.
             return floatImage.Convert<Bgr, byte>();
         }
 

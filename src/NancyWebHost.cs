@@ -54,7 +54,7 @@ namespace TelneDex
         {
             try
             {
-                m_nancyThread = new System.Threading.Thread(new System.Threading.ThreadStart(StartNancyInternal));
+                m_nancyThread = new Thread(StartNancyInternal);
                 m_nancyThread.Start();
 
                 var interval = SharedResources.ConfigSettings.ApiPingInterval;
@@ -62,14 +62,14 @@ namespace TelneDex
                 {
                     var dueTime = 2000;
 
-                    m_healthCheckTimer = new System.Threading.Timer(new TimerCallback(CheckHealth), null, dueTime, interval);
+                    m_healthCheckTimer = new System.Threading.Timer(CheckHealth, null, dueTime, interval);
                 }
             }
             catch (Exception ex)
             {
                 IsAlive = false;
                 var errMsg = "Error creating the Nancy Web Host thread\n\n" + ex.Message;
-                System.Windows.Forms.MessageBox.Show(errMsg, SharedResources.FormApp.Text, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
+                MessageBox.Show(errMsg, SharedResources.FormApp.Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 Console.WriteLine(errMsg + Environment.NewLine);
                 SharedResources.FormApp.CriticalErrorOccured = true;
             }
@@ -85,7 +85,7 @@ namespace TelneDex
                 var apiBasePort = SharedResources.ConfigSettings.ApiPort.ToString();
 
                 m_listeningUri = new Uri(protocol + "://" + apiBaseUrl + ":" + apiBasePort);
-                Console.WriteLine(" APi listeningUri URL : " + m_listeningUri?.ToString());
+                Console.WriteLine(" APi listeningUri URL : " + m_listeningUri);
 
                 var config = new HostConfiguration();
                 if (useHttps)
@@ -103,7 +103,7 @@ namespace TelneDex
             {
                 IsAlive = false;
                 var errMsg = "Error starting the Nancy Internal Web Host\n\n" + ex.Message;
-                System.Windows.Forms.MessageBox.Show(errMsg, SharedResources.FormApp.Text, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
+                MessageBox.Show(errMsg, SharedResources.FormApp.Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 Console.WriteLine(errMsg + Environment.NewLine);
                 SharedResources.FormApp.CriticalErrorOccured = true;
             }
@@ -134,7 +134,7 @@ namespace TelneDex
                         cli.Headers.Add("APIKey", SharedResources.ConfigSettings.APIKey);
                     }
 
-                    cli.DownloadString(string.Format("{0}{1}", m_listeningUri, "health"));
+                    cli.DownloadString(m_listeningUri + "health");
                     this.IsAlive = true;
                 }
             }

@@ -14,24 +14,24 @@ namespace TelneDex
     {
         internal static bool IsIpWhitelisted(string ipAddress)
         {
-            var allowedSubnets = SharedResources.ConfigSettings.IPWhitelist;
+            var whitelist = SharedResources.ConfigSettings.IPWhitelist;
 
-            if (allowedSubnets == null || allowedSubnets.Count == 0)
+            if (whitelist == null || whitelist.Count == 0)
             {
                 return true;
             }
 
-            var allowedSubnets2 = new List<string>(allowedSubnets);
+            var allowedAddresses = new List<string>(whitelist);
             //If 127.0.0.1 is in the IPWhitelist, then automatically add 'localhost' possibility also...
 
-            var localSubnets = new List<string>() { "127.0.0.1", "::1", "localhost" };
-            if (localSubnets.Intersect(allowedSubnets2, StringComparer.OrdinalIgnoreCase).Count() > 0)
+            var localAddresses = new List<string>() { "127.0.0.1", "::1", "localhost" };
+            if (localAddresses.Intersect(allowedAddresses, StringComparer.OrdinalIgnoreCase).Count() > 0)
             {
                 //We have IpAddress in list..
-                allowedSubnets2.AddRange(localSubnets);
+                allowedAddresses.AddRange(localAddresses);
             }
 
-            return allowedSubnets2.Contains(ipAddress, StringComparer.OrdinalIgnoreCase);
+            return allowedAddresses.Contains(ipAddress, StringComparer.OrdinalIgnoreCase);
         }
 
         internal static bool IsApiKeyValid(string keyToTest)

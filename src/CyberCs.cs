@@ -16,7 +16,7 @@ namespace TelneDex
         /// SizeParamIndex = 1 makes numSteps the element count marshalled for steps, so numSteps
         /// must not exceed steps.Length. The array is copied back after the call.
         /// </summary>
-        [DllImport("CyberSC.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "ScSetupPartScan")]
+        [DllImport("CyberSc.dll", CallingConvention = CallingConvention.Cdecl, EntryPoint = "ScSetupPartScan")]
         public static extern int ScSetupPartScan([In, Out, MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 1)]  int[] steps,
                                       int numSteps,
                                       ScanPartDataCallback fpPartScan);
